@@ -51,7 +51,7 @@ public static class ServerSessionRegistration
         services.AddAuthentication(options =>
             {
                 options.DefaultScheme = Cookie;
-                options.DefaultChallengeScheme = Oidc;
+                options.DefaultChallengeScheme = Cookie;
             })
             .AddCookie(Cookie, options =>
             {
