@@ -82,6 +82,8 @@ app.MapPost("/token", async (HttpContext http) =>
         return InvalidGrant();
     }
     var lifetime = app.Configuration.GetValue<int>("TokenLifetimeSeconds");
+    var issued = DateTime.UtcNow;
+    var expires = issued.AddSeconds(lifetime);
     var claims = new Dictionary<string, object> { ["sub"] = user, ["preferred_username"] = user };
     if (nonce is not null)
     {
@@ -91,13 +93,13 @@ app.MapPost("/token", async (HttpContext http) =>
     {
         Issuer = Issuer(http.Request),
         Audience = form["client_id"],
-        IssuedAt = DateTime.UtcNow,
-        Expires = DateTime.UtcNow.AddSeconds(lifetime),
+        IssuedAt = issued,
+        Expires = expires,
         Claims = claims,
         SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.RsaSha256)
     });
     var (access, refresh) = (NewToken(), NewToken());
-    accessTokens[access] = (user, DateTimeOffset.UtcNow.AddSeconds(lifetime));
+    accessTokens[access] = (user, expires);
     refreshTokens[refresh] = user;
     return Results.Json(new { access_token = access, token_type = "Bearer", expires_in = lifetime, refresh_token = refresh, id_token = idToken });
 });
