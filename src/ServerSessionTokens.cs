@@ -42,6 +42,9 @@ public sealed class ServerSessionTokens(ServerSessionStore store, IHttpClientFac
         }
         finally
         {
+            // The gate is dropped as its holder leaves, after any renewal is stored, so gates do not
+            // outlive their sessions; callers already queued on it still go one at a time.
+            renewals.TryRemove(new KeyValuePair<string, SemaphoreSlim>(key, gate));
             gate.Release();
         }
     }

@@ -1,5 +1,6 @@
 extern alias StandIn;
 using System.Net;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -167,6 +168,9 @@ public sealed class ServerSessionTests : IDisposable
         await second.GetAsync("sign-out");
         Assert.Equal(("ann", null), await Page(first));
         Assert.Equal((null, null), await Page(first));
+        // The second session renewed and then signed out; neither session leaves a renewal gate behind.
+        var tokens = hosts.OfType<WebApplicationFactory<Program>>().Single().Services.GetRequiredService<ServerSessionTokens>();
+        Assert.Empty((System.Collections.IDictionary)typeof(ServerSessionTokens).GetField("renewals", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(tokens)!);
     }
 
     [Fact]
